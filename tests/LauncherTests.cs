@@ -106,6 +106,13 @@ namespace BelleVel.Tests
         }
 
         [Fact]
+        public async Task ALocalDiskFailureThrowsIOException()
+        {
+            File.WriteAllText(Path.Combine(_client, "maps"), "a file where a folder must be");
+            await Assert.ThrowsAnyAsync<IOException>(() => CycleAsync(fullHash: false));
+        }
+
+        [Fact]
         public async Task TheLoginCheckIsTrueForTheStubsPortAndFalseForAClosedOne()
         {
             Assert.True(await LoginServerStatus.IsOnlineAsync(_cfg.LoginHost, _cfg.LoginPort, 3000));

@@ -91,39 +91,32 @@ namespace BelleVel.Core
                 string url = _cfg.UpdateUrl + "files/" + string.Join("/", file.Path.Split('/').Select(Uri.EscapeDataString));
                 long fileDone = 0;
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
+                Stream input = null;
+                try { input = await _source.OpenReadAsync(url, ct).ConfigureAwait(false); }
+                catch (Exception ex) { ct.ThrowIfCancellationRequested(); error = ex.Message; }
                 using (SHA256 sha = SHA256.Create())
                 {
+                    using (input)
                     using (FileStream output = File.Create(temp))
                     {
-                        Stream input = null;
-                        try
-                        {
-                            input = await _source.OpenReadAsync(url, ct).ConfigureAwait(false);
-                            while (true)
-                            {
-                                ct.ThrowIfCancellationRequested();
-                                int read;
-                                try { read = await input.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false); }
-                                catch (Exception ex) { ct.ThrowIfCancellationRequested(); error = ex.Message; break; }
-                                if (read == 0) break;
-                                // Outside the try above: a failed write is the disk's and escapes as IOException.
-                                output.Write(buffer, 0, read);
-                                sha.TransformBlock(buffer, 0, read, null, 0);
-                                fileDone += read;
-                                totalDone += read;
-                                if (progress != null && clock.Elapsed - lastReport >= TimeSpan.FromMilliseconds(100))
-                                {
-                                    lastReport = clock.Elapsed;
-                                    progress.Report(Progress(plan, file, fileDone, totalDone, clock.Elapsed));
-                                }
-                            }
-                        }
-                        catch (Exception ex) when (input == null)
+                        while (error == null)
                         {
                             ct.ThrowIfCancellationRequested();
-                            error = ex.Message;
+                            int read;
+                            try { read = await input.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false); }
+                            catch (Exception ex) { ct.ThrowIfCancellationRequested(); error = ex.Message; break; }
+                            if (read == 0) break;
+                            // Outside the try above: a failed write is the disk's and escapes as IOException.
+                            output.Write(buffer, 0, read);
+                            sha.TransformBlock(buffer, 0, read, null, 0);
+                            fileDone += read;
+                            totalDone += read;
+                            if (progress != null && clock.Elapsed - lastReport >= TimeSpan.FromMilliseconds(100))
+                            {
+                                lastReport = clock.Elapsed;
+                                progress.Report(Progress(plan, file, fileDone, totalDone, clock.Elapsed));
+                            }
                         }
-                        finally { input?.Dispose(); }
                     }
                     sha.TransformFinalBlock(buffer, 0, 0);
                     if (error == null && (fileDone != file.Size || !Remote.HashMatches(sha.Hash, file.Sha256)))
