@@ -19,6 +19,8 @@ namespace BelleVel.Stubs
         private readonly RSA _key = RSA.Create(2048);
         private readonly HttpListener _http = new HttpListener();
         private readonly TcpListener _login = new TcpListener(IPAddress.Loopback, 0);
+        /// <summary>The client manifest last served, which its .sig signs, so the folder is hashed once a check.</summary>
+        private byte[] _clientManifest;
 
         /// <summary>
         /// Serves clientDir, and launcherFile as launcherVersion when given, and writes
@@ -112,8 +114,8 @@ namespace BelleVel.Stubs
             bool launcher = _launcherFile != null;
             switch (path)
             {
-                case "/client/manifest.txt": return new MemoryStream(ClientManifest());
-                case "/client/manifest.txt.sig": return new MemoryStream(Sign(ClientManifest()));
+                case "/client/manifest.txt": return new MemoryStream(_clientManifest = ClientManifest());
+                case "/client/manifest.txt.sig": return new MemoryStream(Sign(_clientManifest ?? ClientManifest()));
                 case "/launcher/manifest.txt": return launcher ? new MemoryStream(LauncherManifest()) : null;
                 case "/launcher/manifest.txt.sig": return launcher ? new MemoryStream(Sign(LauncherManifest())) : null;
                 case "/launcher/launcher.exe": return launcher ? File.OpenRead(_launcherFile) : null;
