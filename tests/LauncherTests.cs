@@ -149,15 +149,14 @@ namespace BelleVel.Tests
         /// <summary>One cycle as MainViewModel.RunAsync runs it: manifest, check, download.</summary>
         private async Task<IList<string>> CycleAsync(bool fullHash, IProgress<DownloadProgress> progress = null, CancellationToken ct = default)
         {
-            var updater = new ClientUpdater(_cfg, null);
-            UpdatePlan plan = await updater.PlanAsync(await updater.FetchManifestAsync(ct), _client, fullHash, null, ct);
-            return await updater.ApplyAsync(plan, _client, progress, ct);
+            UpdatePlan plan = await PlanAsync(fullHash, ct);
+            return await new ClientUpdater(_cfg, null).ApplyAsync(plan, _client, progress, ct);
         }
 
-        private async Task<UpdatePlan> PlanAsync(bool fullHash)
+        private async Task<UpdatePlan> PlanAsync(bool fullHash, CancellationToken ct = default)
         {
             var updater = new ClientUpdater(_cfg, null);
-            return await updater.PlanAsync(await updater.FetchManifestAsync(CancellationToken.None), _client, fullHash, null, CancellationToken.None);
+            return await updater.PlanAsync(await updater.FetchManifestAsync(ct), _client, fullHash, null, ct);
         }
 
         private void AssertClientMatchesServer()
