@@ -58,7 +58,7 @@ namespace BelleVel.Launcher
                     // inner exception must, checked recursively.
                     bool all = ae.InnerExceptions.Count > 0;
                     foreach (var inner in ae.InnerExceptions) all &= IsCancellation(inner);
-                    if (all) return true;
+                    return all;
                 }
             }
             return false;
