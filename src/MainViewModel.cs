@@ -93,7 +93,7 @@ namespace BelleVel.Launcher
                 Version current = Assembly.GetEntryAssembly().GetName().Version;
                 // A non-null result is the downloaded version; it is installed only by
                 // App.OnStartup on the next launch.
-                var found = await SelfUpdater.CheckAndDownloadAsync(_cfg, (Func<IRemoteSource>)null, exePath, current, CancellationToken.None);
+                var found = await SelfUpdater.CheckAndDownloadAsync(_cfg, null, exePath, current, CancellationToken.None);
                 if (found != null) LauncherNote = "· Launcher " + found + " will install on next start";
             }
             // Лошо подписан манифест: казваме го, за да не бъде безшумна грешка.
@@ -189,8 +189,7 @@ namespace BelleVel.Launcher
             // The swap affects only the current thread and lasts only for Cancel; finally restores
             // the old context even when an exception is rethrown.
             SynchronizationContext prev = SynchronizationContext.Current;
-            SynchronizationContext quiet = new QuietCancelContext();
-            SynchronizationContext.SetSynchronizationContext(quiet);
+            SynchronizationContext.SetSynchronizationContext(new QuietCancelContext());
             // Cancel runs registered callbacks synchronously on this thread, under the swapped
             // context.
             try { cts.Cancel(); }
@@ -416,8 +415,7 @@ namespace BelleVel.Launcher
                 CurrentFile = files[((int)(Percent / 4)) % files.Length];
                 SpeedText = (bytesPerSec / (1024.0 * 1024)).ToString("F1", Inv) + " MB/s";
                 // Uses only this tick's random speed, so the estimate jumps between ticks.
-                var rem = TimeSpan.FromSeconds((total - done) / bytesPerSec);
-                RemainingText = Hms(rem);
+                RemainingText = Hms(TimeSpan.FromSeconds((total - done) / bytesPerSec));
                 // Math.Min caps done at total, so this condition is eventually met and the timer
                 // stops.
                 if (done >= total) { _demo.Stop(); IsBusy = false; StatusLine = "Ready"; }
