@@ -82,7 +82,7 @@ namespace BelleVel.Launcher
         private double _percent;
         private bool _isBusy;
         private bool _isPaused;
-        private DispatcherTimer _demo;
+        private DispatcherTimer _demoTimer;
 
         /// <summary>Проверява за нов launcher и го изтегля за инсталиране при следващо пускане. Никога не хвърля.</summary>
         private async Task CheckLauncherUpdateAsync()
@@ -114,7 +114,7 @@ namespace BelleVel.Launcher
             RepairCommand = new RelayCommand(_ => RunAsync(fullHash: true), _ => !IsBusy && !IsPaused);
             FolderCommand = new RelayCommand(_ => OpenFolder());
             PlayCommand = new RelayCommand(_ => Play(), _ => !IsBusy && !IsPaused);
-            OpenUrlCommand = new RelayCommand(_ => OpenUrl(_ as string));
+            OpenUrlCommand = new RelayCommand(url => OpenUrl(url as string));
             _statusTimer.Tick += async (s, e) => await RefreshStatusAsync();
             _statusTimer.Start();
             // The first check runs now; the timer's first tick would otherwise come only after 30
@@ -319,7 +319,7 @@ namespace BelleVel.Launcher
                     CurrentFile = p.CurrentFile;
                     Percent     = p.Percent;
                     FilePercent = p.FilePercent;
-                    StatusLine  = Gs(p.TotalDone) + " / " + totalGb;
+                    StatusLine  = GbNumber(p.TotalDone) + " / " + totalGb;
                     // Bytes per second to MiB/s: 10485760 gives "10.0 MB/s".
                     SpeedText   = (p.SpeedBytesPerSec / (1024.0 * 1024)).ToString("F1", Inv) + " MB/s";
                     RemainingText = p.Remaining.HasValue ? Hms(p.Remaining.Value) : "—";
@@ -399,9 +399,9 @@ namespace BelleVel.Launcher
             var files = new[] { "system/L2.exe", "system/Interface.u", "maps/17_22.unr", "sysloc/korean/L2.ini", "animations/LineageNPCs.ukx", "sounds/Music.uax" };
             // Exactly 6.05 GB in the binary units Gb uses.
             double total = 6.4961380352e+09, done = 0;
-            _demo = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            _demoTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
             var rnd = new Random();
-            _demo.Tick += (s, e) =>
+            _demoTimer.Tick += (s, e) =>
             {
                 if (IsPaused) { SpeedText = "—"; return; }   // на пауза няма скорост
                 // Between 8 and 12 MiB/s; at 100 ms per tick each tick adds a tenth, so 10 MiB/s
@@ -418,15 +418,15 @@ namespace BelleVel.Launcher
                 RemainingText = Hms(TimeSpan.FromSeconds((total - done) / bytesPerSec));
                 // Math.Min caps done at total, so this condition is eventually met and the timer
                 // stops.
-                if (done >= total) { _demo.Stop(); IsBusy = false; StatusLine = "Ready"; }
+                if (done >= total) { _demoTimer.Stop(); IsBusy = false; StatusLine = "Ready"; }
             };
-            _demo.Start();
+            _demoTimer.Start();
         }
         private static string Gb(long bytes)
         {
             return (bytes / (1024.0 * 1024 * 1024)).ToString("F2", Inv) + " GB";
         }
-        private static string Gs(long bytes)
+        private static string GbNumber(long bytes)
         {
             return (bytes / (1024.0 * 1024 * 1024)).ToString("F2", Inv);
         }
